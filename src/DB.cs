@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Data.SQLite;
 using System.Text.RegularExpressions;
+using cysarex.Service;
 
 /// <summary>
 /// 数据库方法类

@@ -9,6 +9,7 @@ using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using cysarex;
+using cysarex.Service;
 
 namespace Controller
 {

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
+using cysarex.Service;
 
 namespace Equipment
 {

@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Diagnostics;
 using System.Net.NetworkInformation;
+using cysarex.Service;
 
 namespace Equipment
 {

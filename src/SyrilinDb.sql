@@ -1,0 +1,14 @@
+CREATE TABLE config (id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT, value TEXT, create_at TEXT);
+CREATE TABLE config_default (id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT, value TEXT, create_at TEXT);
+INSERT INTO config (name, value) VALUES ('basicParameter', '{"registerCode":"","projectNo":"","Code":"","Url":"http://127.0.0.1:3268"}');
+INSERT INTO config (name, value) VALUES ('BasicSettings', '{"projectName":"","FaceRecognitionIntervalTime":3}');
+INSERT INTO config (name, value) VALUES ('Led', '{"isLed":0,"ip":"127.0.0.1","ContentSwitchTime":10}');
+INSERT INTO config_default (name, value) SELECT name, value FROM config;
+CREATE TABLE personnel_details (id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT, sex TEXT, nation TEXT, birthday TEXT, address TEXT, idcard TEXT, idcard_sha1 TEXT, cert_org TEXT, validity_period TEXT, id_card_pic TEXT, id_card_pic_positive TEXT, id_card_pic_negative TEXT, photo TEXT, department INTEGER, position INTEGER, phone TEXT, card_no TEXT, platform_id TEXT, upload_at TEXT, send_at TEXT, status INTEGER DEFAULT 1, is_deleted INTEGER DEFAULT 0, is_upload INTEGER DEFAULT 0, create_at TEXT);
+CREATE TABLE department (id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT, is_position INTEGER DEFAULT 0, principal_id INTEGER, principal_name TEXT, is_deleted INTEGER DEFAULT 0, create_at TEXT);
+CREATE TABLE attendance_record (id INTEGER PRIMARY KEY AUTOINCREMENT, personnel_id INTEGER, sign_type INTEGER, real_time_face TEXT, is_upload INTEGER DEFAULT 0, create_at TEXT);
+CREATE TABLE access_control_motherboard (id INTEGER PRIMARY KEY AUTOINCREMENT, ip TEXT, sn TEXT, heart_beat_at TEXT, is_deleted INTEGER DEFAULT 0, create_at TEXT);
+CREATE TABLE equipment_face_recognition (id INTEGER PRIMARY KEY AUTOINCREMENT, mac TEXT, ip TEXT, type INTEGER, heart_beat_at TEXT, is_deleted INTEGER DEFAULT 0, create_at TEXT);
+CREATE TABLE equipment_face_recognition_hs (id INTEGER PRIMARY KEY AUTOINCREMENT, mac TEXT, ip TEXT, is_deleted INTEGER DEFAULT 0, create_at TEXT);
+CREATE TABLE equipment_face_recognition_yf (id INTEGER PRIMARY KEY AUTOINCREMENT, device_key TEXT, ip TEXT, type INTEGER, heart_beat_at TEXT, is_deleted INTEGER DEFAULT 0, create_at TEXT);
+CREATE TABLE system_log (id INTEGER PRIMARY KEY AUTOINCREMENT, title TEXT, content TEXT, detail TEXT, create_at TEXT);
