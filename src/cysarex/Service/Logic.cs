@@ -580,7 +580,10 @@ namespace cysarex.Service
                          + "   p.is_deleted = 0 AND "
                          + "   p.status = 1 AND"
                          + "   p.platform_id IS NOT NULL";
-            SQLiteDataReader data = DB.ExecuteQuery(sql);
+            // The pending rows are read in full before they are marked, since a reader left open
+            // would skip the rows the update below takes out of its WHERE.
+            System.Data.DataTable rows = new System.Data.DataTable();
+            rows.Load(DB.ExecuteQuery(sql));
             // Every pending row is marked 2 before the rows already read are sent, so a second run
             // that starts during this one cannot pick them up again. Each batch later sets its own
             // ids to 1 on success or back to 0 on failure, which makes them eligible on the next
@@ -588,7 +591,7 @@ namespace cysarex.Service
             DB.ExecuteNonQuery("UPDATE attendance_record SET is_upload = 2 WHERE is_upload = 0");//将所有未上传的暂时打上 2，避免重复上传
             JArray list = new JArray();
             string upload_success_id = "";
-            while (data.Read())
+            foreach (System.Data.DataRow data in rows.Rows)
             {
                 list.Add(new JObject {
                     { "personnel_id",data["platform_id"].ToString()},
