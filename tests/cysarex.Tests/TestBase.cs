@@ -33,7 +33,7 @@ public abstract class TestBase : IDisposable
         ((SQLiteConnection)conn.GetValue(null))?.Close();
         conn.SetValue(null, null);
         DB.Source = Dir + "SyrilinDb.sqlite";
-        DB.ExecuteNonQuery(File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "SyrilinDb.sql"));
+        DB.ExecuteNonQuery(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SyrilinDb.sql")));
         Program.Url = Fun.JsonO(DB.GetConfig("basicParameter"))["Url"].ToString();
         Program.FaceRecognitionPushDate = 0;
         Program.MotherboardS.Clear();
