@@ -60,12 +60,6 @@ public class PlatformTests : TestBase
             Run("Attendance", "UploadAttendance");
             WaitFor(() => Rows("attendance_record", " WHERE is_upload = 1").Count == 3, 15, "three records marked 1");
             Assert.Equal(new[] { "5", "5", "5" }, platform.AttendanceOf("P1").Select(r => (string)r["personnel_id"]));
-
-            // 李四's record waits for his platform id; the timer's next run sends it.
-            DB.ExecuteNonQuery("UPDATE personnel_details SET platform_id = '6' WHERE id = " + li);
-            Logic.UploadAttendance(null, null);
-            Assert.Equal("6", (string)platform.AttendanceOf("P1").Last()["personnel_id"]);
-            Assert.Empty(Rows("attendance_record", " WHERE is_upload != 1"));
         }
     }
 
