@@ -1,6 +1,7 @@
 // Stands in for the HS face terminal and its vendor SDK. A terminal is at any address that
 // answers a ping; it keeps its people and its settings in memory, the settings starting at plain
-// defaults. Its MAC comes from the address it was first found at and stays when it moves.
+// defaults (a match score outside 0-100 is refused). Its MAC comes from the address it was first
+// found at and stays when it moves.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -80,6 +81,8 @@ class HsTerminal
             clockOffset = DateTime.Parse(value) - DateTime.Now;
             return true;
         }
+        if (name == "MatchScore" && (int.Parse(value) < 0 || int.Parse(value) > 100))
+            return false;
         lock (settings)
         {
             if (!settings.ContainsKey(name))

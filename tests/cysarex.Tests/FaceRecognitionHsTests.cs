@@ -115,7 +115,7 @@ public class FaceRecognitionHsTests : TestBase
     public void SetConfigReadsBackAndListsFailedSettings()
     {
         const string ip = "127.0.0.147";
-        var e = Connect(ip);
+        Connect(ip);
         JObject set = JObject.Parse("{\"MatchScore\":90,\"ClusterTimesInterval\":5,\"WiegandType\":34,\"LedMode\":1,\"LedLevel\":70," +
             "\"ScreenOsdTitle\":\"工地\",\"IspWdr\":1,\"AliveDetectEnable\":1,\"SafetyHatStatus\":1,\"FaceShow\":0,\"ValidAngleEnable\":1}");
         JObject config = new JObject(set) { { "ip", ip }, { "SysTime", "2030-01-02 03:04:05" }, { "RecoDist", JObject.Parse("{\"min\":0.8,\"max\":2.5}") } };
@@ -129,26 +129,13 @@ public class FaceRecognitionHsTests : TestBase
         Assert.Equal(0.8, (double)dist["min"]);
         Assert.Equal(2.5, (double)dist["max"]);
 
-        // The terminal leaves its address while it is being configured: the settings tried after
-        // that fail and are listed.
-        bool stop = false;
-        var mover = new Thread(() =>
-        {
-            while (!stop)
-            {
-                e.SetIpBymac("48-EA-7F-00-00-93", "127.0.0.148", "255.0.0.0", "");
-                e.SetIpBymac("48-EA-7F-00-00-93", ip, "255.0.0.0", "");
-            }
-        });
-        mover.Start();
-        JObject answer = null;
-        DateTime end = DateTime.Now.AddSeconds(10);
-        while (DateTime.Now < end && (int)(answer = Hs("SetConfig", config.ToString()))["code"] != 2) { }
-        stop = true;
-        mover.Join();
+        // The terminal refuses a score out of range: that setting is listed, the others are set.
+        config["MatchScore"] = 150;
+        config["LedLevel"] = 20;
+        JObject answer = Hs("SetConfig", config.ToString());
         Assert.Equal(2, (int)answer["code"]);
-        Assert.NotEmpty(answer["data"]);
-        Assert.All(answer["data"], m => Assert.EndsWith("失败", (string)m));
+        Assert.Equal("设置人脸比对确性分数失败", (string)Assert.Single(answer["data"]));
+        Assert.Equal("20", (string)Hs("GetConfig", "{\"ip\":\"" + ip + "\"}")["data"]["LedLevel"]);
     }
 
     [Fact]
