@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using cysarex;
 using Newtonsoft.Json.Linq;
 using Xunit;
