@@ -204,7 +204,7 @@ namespace cysarex.Service
                 string query = DB.Select("personnel_details", "id,name,card_no,department,position,photo,status", sql);
                 if (query != "{}" && query != "[]")
                 {
-                    JArray department = Fun.JsonA(DB.Select("department", "id,name"));//部门
+                    JArray department = Fun.JsonA(DB.Select("department", "id,name", null));//部门
                     JObject data = (JObject)Fun.Json(query)[0];
                     string department_txt = Department(data["department"].ToString(), department);
                     string position_txt = Department(data["position"].ToString(), department);
@@ -440,7 +440,7 @@ namespace cysarex.Service
             Array.Sort(values, keys);//排序
             Array.Reverse(values);//倒序
             Array.Reverse(keys);
-            JArray department = Fun.JsonA(DB.Select("department", "id,name"));//部门
+            JArray department = Fun.JsonA(DB.Select("department", "id,name", null));//部门
             JArray datalist = new JArray();
             for (int i = 0; i < keys.Length; i++)
             {
