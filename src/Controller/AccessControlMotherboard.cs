@@ -44,12 +44,15 @@ namespace Controller
         public void SearchThread()
         {
             // Start is given the LAN addresses found by Fun.GetLANIP, not the stored rows, and it
-            // returns before its own thread has added the boards.
+            // returns before its own thread has added the boards, which then connect in the
+            // background and store themselves when they report. Wait for that, so the list and
+            // Initialization include the boards just found.
             Start(Fun.GetLANIP(true));
-            // The page is sent the stored device list, not the boards just found.
+            Thread.Sleep(5000);
+            // The page is sent the stored device list, which now holds the boards that reported.
             cysarex.Program.ExecuteJavascript("AccessControlMotherboardSearch", Get(null));
-            // Initialization runs on whatever is in MotherboardS at this moment, so boards that
-            // Start has not yet added are skipped.
+            // Initialization runs on the boards in MotherboardS; those that have not linked are
+            // skipped.
             Execute("Initialization");
         }
 
