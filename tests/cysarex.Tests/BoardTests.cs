@@ -10,13 +10,6 @@ public class BoardTests : TestBase
     private const string T = "AccessControlMotherboard", Table = "access_control_motherboard";
 
     // TestBase reads BaseDirectory + "SyrilinDb.sql", and under Mono BaseDirectory has no trailing '/'.
-    static BoardTests()
-    {
-        string b = AppDomain.CurrentDomain.BaseDirectory;
-        if (!b.EndsWith("/"))
-            File.Copy(Path.Combine(b, "SyrilinDb.sql"), b + "SyrilinDb.sql", true);
-    }
-
     // Stores the board's row and loads the stored boards as Program.Start does, until it reports.
     private static void Load(string sn)
     {
