@@ -9,7 +9,6 @@ public class BoardTests : TestBase
 {
     private const string T = "AccessControlMotherboard", Table = "access_control_motherboard";
 
-    // TestBase reads BaseDirectory + "SyrilinDb.sql", and under Mono BaseDirectory has no trailing '/'.
     // Stores the board's row and loads the stored boards as Program.Start does, until it reports.
     private static void Load(string sn)
     {
