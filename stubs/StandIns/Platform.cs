@@ -75,18 +75,7 @@ namespace StandIns
 
         public Platform Start()
         {
-            listener = new HttpListener();
-            listener.Prefixes.Add("http://+:" + Port + "/");
-            listener.Start();
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    HttpListenerContext ctx;
-                    try { ctx = listener.GetContext(); } catch { return; }
-                    ThreadPool.QueueUserWorkItem(_ => Handle(ctx));
-                }
-            }) { IsBackground = true }.Start();
+            listener = Http.Serve("http://+:" + Port + "/", Handle);
             Console.WriteLine("platform listening on port " + Port);
             return this;
         }
@@ -150,13 +139,7 @@ namespace StandIns
                 form["info"] = "{[".IndexOf(info.TrimStart().FirstOrDefault()) >= 0 ? info : Uri.UnescapeDataString(info);
                 text = end < 0 ? "" : text.Substring(end + 1);
             }
-            foreach (var part in text.Split('&'))
-            {
-                int eq = part.IndexOf('=');
-                string key = eq < 0 ? part : part.Substring(0, eq);
-                if (part != "" && !form.ContainsKey(key)) form[key] = eq < 0 ? "" : Uri.UnescapeDataString(part.Substring(eq + 1));
-            }
-            return form;
+            return Http.Form(text, form);
         }
 
         static JObject Reply(int code, string msg, JToken data = null)

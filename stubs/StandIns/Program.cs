@@ -2,6 +2,8 @@
 // face terminal and an access-control board. Run as `mono StandIns.exe MODE ...`; the tests start
 // the same classes in-process.
 using System;
+using System.Collections.Generic;
+using System.Net;
 using System.Threading;
 
 namespace StandIns
@@ -43,6 +45,43 @@ namespace StandIns
             }
             Thread.Sleep(Timeout.Infinite);
             return 0;
+        }
+    }
+
+    static class Http
+    {
+        /// <summary>
+        /// Listens at the prefix and hands each request to the handler on a pool thread.
+        /// </summary>
+        public static HttpListener Serve(string prefix, Action<HttpListenerContext> handle)
+        {
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    HttpListenerContext ctx;
+                    try { ctx = listener.GetContext(); } catch { return; }
+                    ThreadPool.QueueUserWorkItem(_ => handle(ctx));
+                }
+            }) { IsBackground = true }.Start();
+            return listener;
+        }
+
+        /// <summary>
+        /// Adds the fields of a form body to form (a field already there is kept), values unescaped.
+        /// </summary>
+        public static Dictionary<string, string> Form(string text, Dictionary<string, string> form)
+        {
+            foreach (var part in text.Split('&'))
+            {
+                int eq = part.IndexOf('=');
+                string key = eq < 0 ? part : part.Substring(0, eq);
+                if (part != "" && !form.ContainsKey(key)) form[key] = eq < 0 ? "" : Uri.UnescapeDataString(part.Substring(eq + 1));
+            }
+            return form;
         }
     }
 }

@@ -34,18 +34,7 @@ namespace StandIns
 
         public YfTerminal Start()
         {
-            listener = new HttpListener();
-            listener.Prefixes.Add("http://" + Host + ":" + Port + "/");
-            listener.Start();
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    HttpListenerContext ctx;
-                    try { ctx = listener.GetContext(); } catch { return; }
-                    ThreadPool.QueueUserWorkItem(_ => Handle(ctx));
-                }
-            }) { IsBackground = true }.Start();
+            listener = Http.Serve("http://" + Host + ":" + Port + "/", Handle);
             Console.WriteLine("yf terminal listening on " + Host + ":" + Port);
             return this;
         }
@@ -61,13 +50,7 @@ namespace StandIns
             {
                 string text;
                 using (var r = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) text = r.ReadToEnd();
-                var form = new Dictionary<string, string>();
-                foreach (var part in text.Split('&'))
-                {
-                    int eq = part.IndexOf('=');
-                    string key = eq < 0 ? part : part.Substring(0, eq);
-                    if (part != "" && !form.ContainsKey(key)) form[key] = eq < 0 ? "" : Uri.UnescapeDataString(part.Substring(eq + 1));
-                }
+                var form = Http.Form(text, new Dictionary<string, string>());
                 lock (Sync) { Requests.Add(path); answer = Answer(path, form); }
             }
             catch (Exception e) { answer = Reply(false, e.Message); }
