@@ -8,7 +8,7 @@ CREATE TABLE personnel_details (id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT,
 CREATE TABLE department (id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT, is_position INTEGER DEFAULT 0, principal_id INTEGER, principal_name TEXT, is_deleted INTEGER DEFAULT 0, create_at TEXT);
 CREATE TABLE attendance_record (id INTEGER PRIMARY KEY AUTOINCREMENT, personnel_id INTEGER, sign_type INTEGER, real_time_face TEXT, is_upload INTEGER DEFAULT 0, create_at TEXT);
 CREATE TABLE access_control_motherboard (id INTEGER PRIMARY KEY AUTOINCREMENT, ip TEXT, sn TEXT, heart_beat_at TEXT, is_deleted INTEGER DEFAULT 0, create_at TEXT);
-CREATE TABLE equipment_face_recognition (id INTEGER PRIMARY KEY AUTOINCREMENT, mac TEXT, ip TEXT, type INTEGER, heart_beat_at TEXT, is_deleted INTEGER DEFAULT 0, create_at TEXT);
+CREATE TABLE equipment_face_recognition (id INTEGER PRIMARY KEY AUTOINCREMENT, mac TEXT, ip TEXT, type INTEGER DEFAULT 0, heart_beat_at TEXT, is_deleted INTEGER DEFAULT 0, create_at TEXT);
 CREATE TABLE equipment_face_recognition_hs (id INTEGER PRIMARY KEY AUTOINCREMENT, mac TEXT, ip TEXT, is_deleted INTEGER DEFAULT 0, create_at TEXT);
-CREATE TABLE equipment_face_recognition_yf (id INTEGER PRIMARY KEY AUTOINCREMENT, device_key TEXT, ip TEXT, type INTEGER, heart_beat_at TEXT, is_deleted INTEGER DEFAULT 0, create_at TEXT);
+CREATE TABLE equipment_face_recognition_yf (id INTEGER PRIMARY KEY AUTOINCREMENT, device_key TEXT, ip TEXT, type INTEGER DEFAULT 0, heart_beat_at TEXT, is_deleted INTEGER DEFAULT 0, create_at TEXT);
 CREATE TABLE system_log (id INTEGER PRIMARY KEY AUTOINCREMENT, title TEXT, content TEXT, detail TEXT, create_at TEXT);

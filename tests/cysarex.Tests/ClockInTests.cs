@@ -50,6 +50,20 @@ public class ClockInTests : TestBase
     }
 
     [Fact]
+    public void TerminalsStoredByHeartBeatClockInWithType0()
+    {
+        int id = AddPerson("A");
+        long now = DateTimeOffset.Now.ToUnixTimeSeconds();
+        Logic.FaceRecognitionHeartBeat("aa-13");
+        Logic.FaceRecognitionPush("accessRecord={\"mac\":\"aa-13\",\"datetime\":" + now + ",\"faceId\":" + id + ",\"ip\":\"127.0.0.5\"}");
+        Logic.FaceRecognitionYfHeartBeat("key13");
+        Logic.FaceRecognitionYfPush("type=face_0&personId=" + id + "&deviceKey=key13&time=" + (now + 10) * 1000 + "&path=&ip=127.0.0.1");
+
+        Assert.Equal(new[] { 0, 0 }, SignTypes());
+        Assert.Equal(2, Output.Split('\n').Count(l => l.StartsWith("fnNewPeopleEntry(")));
+    }
+
+    [Fact]
     public void ClockInRecordsRepeatsAndDisabledPeopleAndShowsTheEntryOnTheLed()
     {
         DB.Insert("department", new Hashtable { { "name", "保安" }, { "is_position", 1 } });
