@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Data.SQLite;
 using System.Text.RegularExpressions;
+using System.Runtime.CompilerServices;
 using cysarex.Service;
 
 /// <summary>
@@ -23,8 +24,9 @@ public class DB
     private static SQLiteConnection conn;
 
     /// <summary>
-    /// 连接数据库
+    /// 连接数据库（各线程共用一个连接，依次使用）
     /// </summary>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private static void Conn()
     {
         if (conn == null)
@@ -66,6 +68,7 @@ public class DB
     /// <param name="sql"></param>
     /// <param name="parameters">参数</param>
     /// <returns></returns>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private static SQLiteDataReader ExecuteQuery(String sql, params SQLiteParameter[] parameters)
     {
         DB.Conn();
@@ -91,6 +94,7 @@ public class DB
     /// <param name="sql"></param>
     /// <param name="parameters">参数</param>
     /// <returns></returns>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private static int ExecuteNonQuery(String sql, params SQLiteParameter[] parameters)
     {
         DB.Conn();
@@ -120,7 +124,7 @@ public class DB
     {
         string sql = "SELECT * FROM " + (is_default ? "config_default" : "config") + " WHERE name = @name";
 
-        SQLiteDataReader sqliteDataReader = DB.ExecuteQuery(sql, new SQLiteParameter("@name", name ?? ""));
+        using SQLiteDataReader sqliteDataReader = DB.ExecuteQuery(sql, new SQLiteParameter("@name", name ?? ""));
 
         if (sqliteDataReader == null)
         {
@@ -207,7 +211,7 @@ public class DB
 
         string sql = "SELECT " + field + " FROM " + tableName + Where + " LIMIT " + (page - 1) * size + "," + size;
 
-        SQLiteDataReader sqliteDataReader = DB.ExecuteQuery(sql);
+        using SQLiteDataReader sqliteDataReader = DB.ExecuteQuery(sql);
 
         if (sqliteDataReader == null)
         {
@@ -241,7 +245,7 @@ public class DB
     {
         string sql = "PRAGMA table_info('" + tableName + "') ";
 
-        SQLiteDataReader sqliteDataReader = DB.ExecuteQuery(sql);
+        using SQLiteDataReader sqliteDataReader = DB.ExecuteQuery(sql);
 
         string fileds = "";
 
@@ -271,7 +275,7 @@ public class DB
 
         string sql = "SELECT COUNT(" + field + ") as count FROM " + tableName + Where;
 
-        SQLiteDataReader sqliteDataReader = DB.ExecuteQuery(sql);
+        using SQLiteDataReader sqliteDataReader = DB.ExecuteQuery(sql);
 
         if (sqliteDataReader == null)
         {
@@ -365,7 +369,7 @@ public class DB
         foreach (string k in key)
         {
             string name = "@v" + parameters.Count;
-            fields = fields + "'" + k + "',";
+            fields = fields + Column(k) + ",";
             data = data + name + ",";
             parameters.Add(new SQLiteParameter(name, Convert.ToString(attributes[k])));
         }
@@ -399,7 +403,7 @@ public class DB
             if (k != field)
             {
                 string name = "@v" + parameters.Count;
-                sql = sql + k + "=" + name + ",";
+                sql = sql + Column(k) + "=" + name + ",";
                 parameters.Add(new SQLiteParameter(name, Convert.ToString(attributes[k])));
             }
         }
@@ -434,11 +438,26 @@ public class DB
     /// <returns mixing>boolean</returns>
     public static bool Delete(String tableName, String id)
     {
-        String sql = "DELETE FROM " + tableName + " WHERE  id IN (" + id + ")";
+        List<SQLiteParameter> parameters = new List<SQLiteParameter>();
 
-        int i = DB.ExecuteNonQuery(sql);
+        foreach (string value in id.Split(','))
+        {
+            parameters.Add(new SQLiteParameter("@v" + parameters.Count, value.Trim()));
+        }
+
+        String sql = "DELETE FROM " + tableName + " WHERE  id IN (" + String.Join(",", parameters.Select(p => p.ParameterName)) + ")";
+
+        int i = DB.ExecuteNonQuery(sql, parameters.ToArray());
 
         return i != 0;
+    }
+
+    /// <summary>
+    /// 字段名，作为标识符引用
+    /// </summary>
+    private static string Column(string name)
+    {
+        return "\"" + name.Replace("\"", "\"\"") + "\"";
     }
 
 }
