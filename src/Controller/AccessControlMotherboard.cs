@@ -43,11 +43,11 @@ namespace Controller
         /// </summary>
         public void SearchThread()
         {
-            // Start is given the LAN addresses found by Fun.GetLANIP, not the stored rows, and it
-            // returns before its own thread has added the boards, which then connect in the
-            // background and store themselves when they report. Wait for that, so the list and
+            // Start is given the LAN addresses found by Fun.GetLANIP, not the stored rows. Its thread
+            // is joined so that every board found is in MotherboardS; the boards then connect in
+            // the background and store themselves when they report. Wait for that, so the list and
             // Initialization include the boards just found.
-            Start(Fun.GetLANIP(true));
+            Start(Fun.GetLANIP(true)).Join();
             Thread.Sleep(5000);
             // The page is sent the stored device list, which now holds the boards that reported.
             cysarex.Program.ExecuteJavascript("AccessControlMotherboardSearch", Get(null));
@@ -133,7 +133,7 @@ namespace Controller
                     wearr += Convert.ToInt64(i) + ",";
                 }
 
-                where += " AND id IN(" + wearr.TrimEnd(',') + ") ";
+                where += " AND id IN(" + (wearr ?? "").TrimEnd(',') + ") ";
             }
 
             string personnel = DB.Select("personnel_details", "id,name,card_no,status,is_deleted", where);
@@ -151,21 +151,29 @@ namespace Controller
         /// <summary>
         /// 加载设备
         /// </summary>
-        public void Start(JArray ips = null)
+        public Thread Start(JArray ips = null)
         {
             // The boards are added on a separate thread, so callers cannot count on MotherboardS
-            // being full when this returns.
-            new Thread(new ThreadStart(() =>
+            // being full when this returns; the thread is returned for callers that wait for it.
+            Thread thread = new Thread(new ThreadStart(() =>
             {
                 // With no ips given, every stored row is loaded; each entry must have an "ip"
-                // field.
+                // field. An address whose board is already linked is not added again; one that never
+                // linked is replaced.
                 JArray arr = ips == null ? Fun.JsonA(DB.Select(tableName)) : ips;
                 foreach (JObject i in arr)
                 {
-                    Equipment.AccessControlMotherboard udp = new Equipment.AccessControlMotherboard(i["ip"].ToString());
-                    cysarex.Program.MotherboardS.Add(udp);
+                    lock (cysarex.Program.MotherboardS)
+                    {
+                        if (cysarex.Program.MotherboardS.Exists(m => m.IP == i["ip"].ToString() && m.link)) continue;
+                        cysarex.Program.MotherboardS.RemoveAll(m => m.IP == i["ip"].ToString());
+                        Equipment.AccessControlMotherboard udp = new Equipment.AccessControlMotherboard(i["ip"].ToString());
+                        cysarex.Program.MotherboardS.Add(udp);
+                    }
                 }
-            })).Start();
+            }));
+            thread.Start();
+            return thread;
         }
 
         /// <summary>
@@ -177,22 +185,25 @@ namespace Controller
             // The method does nothing when no boards are loaded.
             if (cysarex.Program.MotherboardS != null && cysarex.Program.MotherboardS.Count > 0)
             {
-                for (int i = 0; i < cysarex.Program.MotherboardS.Count; i++)
+                lock (cysarex.Program.MotherboardS)
                 {
-                    switch (MethodName)
+                    for (int i = 0; i < cysarex.Program.MotherboardS.Count; i++)
                     {
-                        case "Initialization":
-                            cysarex.Program.MotherboardS[i].Initialization();
-                            break;
-                        case "AddCard":
-                            string cardNo = pstr["card_no"].ToString();
-                            //如果删除或禁用，先清空该卡权限
-                            if (Convert.ToInt32(pstr["status"]) != 1 || Convert.ToInt32(pstr["is_deleted"])!=0)
-                                cardNo = "0";
-                            // id and card number must parse as uint; negative or non-numeric
-                            // values throw and stop the rest of the loop.
-                            cysarex.Program.MotherboardS[i].AddCard(uint.Parse(pstr["id"].ToString()), pstr["name"].ToString(), uint.Parse(cardNo));
-                            break;
+                        switch (MethodName)
+                        {
+                            case "Initialization":
+                                cysarex.Program.MotherboardS[i].Initialization();
+                                break;
+                            case "AddCard":
+                                string cardNo = pstr["card_no"].ToString();
+                                //如果删除或禁用，先清空该卡权限
+                                if (Convert.ToInt32(pstr["status"]) != 1 || Convert.ToInt32(pstr["is_deleted"])!=0)
+                                    cardNo = "0";
+                                // id and card number must parse as uint; negative or non-numeric
+                                // values throw and stop the rest of the loop.
+                                cysarex.Program.MotherboardS[i].AddCard(uint.Parse(pstr["id"].ToString()), pstr["name"].ToString(), uint.Parse(cardNo));
+                                break;
+                        }
                     }
                 }
             }

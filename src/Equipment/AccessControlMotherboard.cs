@@ -21,7 +21,7 @@ namespace Equipment
 
         private int ShowIndex = 0;
 
-        private bool link = false;
+        public bool link = false;
 
         private Controller.AccessControlMotherboard Motherboard=new Controller.AccessControlMotherboard();
 

@@ -84,6 +84,8 @@ public class BoardTests : TestBase
             WaitFor(() => Count("PersonnelAddedToEquipment") == 1 && Sent(board, "AddCard2Door").Length >= 2, 10, "the chosen cards");
             Run(T, "AddCard", "{\"personnel_id\":\"all\"}");
             WaitFor(() => Count("PersonnelAddedToEquipment") == 2 && Sent(board, "AddCard2Door").Length >= 6, 10, "all cards");
+            Run(T, "AddCard", "{\"personnel_id\":[]}");
+            WaitFor(() => Count("PersonnelAddedToEquipment") == 3, 10, "an empty choice");
             string[] once = { (a - 1) + ":2001", (b - 1) + ":0" };
             Assert.Equal(once.Concat(once).Concat(new[] { (d - 1) + ":2004", (e - 1) + ":0" }), Sent(board, "AddCard2Door"));
         }
@@ -101,6 +103,11 @@ public class BoardTests : TestBase
             Assert.Equal("SN12 10.99.0.2", row["sn"] + " " + row["ip"]);
             Assert.NotNull(Rows(Table, " WHERE sn = 'SN12' AND ip = '10.99.0.2'").Single()["heart_beat_at"]);
             WaitFor(() => Sent(board, "SetTime").Length == 1 && Sent(board, "AddTimeZone").Length == 1, 5, "initialisation");
+
+            // A second search keeps the linked board once.
+            Run(T, "Search");
+            WaitFor(() => Count("AccessControlMotherboardSearch") == 2, 15, "the second list");
+            Assert.Single(cysarex.Program.MotherboardS, m => m.IP == "10.99.0.2");
         }
     }
 }
