@@ -133,7 +133,7 @@ namespace Controller
                     wearr += Convert.ToInt64(i) + ",";
                 }
 
-                where += " AND id IN(" + wearr.TrimEnd(',') + ") ";
+                where += " AND id IN(" + (wearr ?? "").TrimEnd(',') + ") ";
             }
 
             string personnel = DB.Select("personnel_details", "id,card_no,name,photo,status,is_deleted", where);
@@ -145,13 +145,16 @@ namespace Controller
             Task[] tasks = new Task[webSocketIpArr.Count];
             // 初始化task
             int index = 0;
-            // Terminals that are offline or unknown are skipped with no error entry, and their
+            // Terminals that are offline or unknown are skipped with an error entry, and their
             // slot in tasks stays null.
             foreach (string ip in webSocketIpArr)
             {
                 Equipment.FaceRecognitionHs equipment = GetEquipment(ip);
                 if (equipment == null)
+                {
+                    Fun.AddArrayToObject(ref errArr, ip, "人员添加失败，请检查设备是否在线");
                     continue;
+                }
                 // The index is copied so each task writes to its own slot.
                 int j = index;
                 // 初始化task
@@ -189,8 +192,6 @@ namespace Controller
             // 等待线程结束
             Task.WaitAll(tasks.Where(t => t != null).ToArray());
             string err_str = JsonConvert.SerializeObject(errArr);
-            // An empty errArr also happens when no terminal was reachable, so "all added" can be
-            // reported with nothing sent.
             if (errArr.Count == 0)
             {
                 Fun.SystemLog("设备管理-人脸识别", "人员全部添加成功");

@@ -98,6 +98,9 @@ public class FaceRecognitionHsTests : TestBase
         Hs("SendPerson", "{\"personnel_id\":[" + c + "],\"ip\":[\"" + ip + "\"]}");
         Assert.Equal("人员全部添加成功", (string)Callback("PersonnelAddedToEquipment", 2)["msg"]);
         Assert.Equal(2, e.GetFaceIDTotal());
+
+        Hs("SendPerson", "{\"personnel_id\":[],\"ip\":[\"127.0.0.199\"]}");
+        Assert.Equal("人员添加失败，请检查设备是否在线", (string)Callback("PersonnelAddedToEquipment", 3)["data"]["127.0.0.199"].Single());
     }
 
     [Fact]
