@@ -127,8 +127,8 @@ namespace Controller
                 });
             }
 
-            // The JSON list, code and project are sent as form text without URL encoding.
-            JObject json = Fun.Request("POST", cysarex.Program.Url + "/api/client/upload_department_info", "info=" + JsonConvert.SerializeObject(jarr) + "&code="+ Code + "&project_id="+ projectNo);
+            // The JSON list is URL-encoded, so names with & + = reach the platform whole.
+            JObject json = Fun.Request("POST", cysarex.Program.Url + "/api/client/upload_department_info", "info=" + Fun.UrlEncode(JsonConvert.SerializeObject(jarr)) + "&code="+ Code + "&project_id="+ projectNo);
             // The platform's "code" field must equal 1 to count as success; any other reply is
             // shown as raw JSON.
             if (Convert.ToInt32(json["code"])!=1)
@@ -143,10 +143,10 @@ namespace Controller
         /// </summary>
         public void Save(JObject data)
         {
-            // The row is deleted before Add, and Add ignores the id, so the department comes back
-            // with a new id. If Add rejects it, the row is lost.
-            DB.Delete(tableName,data["id"].ToString());
-            Add(JsonConvert.SerializeObject(data));
+            // A stored id is updated in place, keeping its other fields; an unknown id is added
+            // with that id.
+            if (!DB.Edit(tableName, "id", Fun.Json(JsonConvert.SerializeObject(data))))
+                Add(JsonConvert.SerializeObject(data));
         }
 
     }

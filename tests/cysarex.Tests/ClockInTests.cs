@@ -86,8 +86,13 @@ public class ClockInTests : TestBase
         WaitFor(() => Output.Contains("LED 127.0.0.1: 保安:1"), 5, "the head count on the LED");
         Assert.True(Output.IndexOf(shown) < Output.IndexOf("LED 127.0.0.1: 保安:1"));
 
-        Setting("Led", new JObject { { "isLed", 0 } });
+        // The head count follows each entry once.
         Assert.Equal(3, (int)clockIn(a.ToString(), "", 1)["type"]);
+        Func<int> counts = () => Output.Split('\n').Count(l => l.StartsWith("LED 127.0.0.1: 保安:1"));
+        WaitFor(() => counts() == 2, 5, "the second head count");
+        System.Threading.Thread.Sleep(500);
+        Assert.Equal(2, counts());
+        Setting("Led", new JObject { { "isLed", 0 } });
         JObject left = clockIn(a.ToString(), "", 2);
         Assert.Equal(2, (int)left["type"]);
         Assert.Empty(left["census"]);

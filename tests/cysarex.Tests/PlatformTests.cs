@@ -60,6 +60,11 @@ public class PlatformTests : TestBase
             Run("Attendance", "UploadAttendance");
             WaitFor(() => Rows("attendance_record", " WHERE is_upload = 1").Count == 3, 15, "three records marked 1");
             Assert.Equal(new[] { "5", "5", "5" }, platform.AttendanceOf("P1").Select(r => (string)r["personnel_id"]));
+
+            // 李四's record waits until he has a platform id.
+            DB.Edit("personnel_details", "id", new Hashtable { { "id", li }, { "platform_id", "6" } });
+            Logic.UploadAttendance(null, null);
+            Assert.Equal("6", (string)platform.AttendanceOf("P1").Last()["personnel_id"]);
         }
     }
 
@@ -82,6 +87,7 @@ public class PlatformTests : TestBase
         using (Platform platform = StartPlatform())
         {
             int local = AddPerson("张三");
+            DB.Insert("department", new Hashtable { { "id", 3 }, { "name", "木工" }, { "principal_name", "赵六" } });
             Logic.ObtainPersonnel();
             JObject zhang = (JObject)Rows("personnel_details", " WHERE id = " + local)[0];
             Assert.Equal(1, (int)zhang["is_upload"]);
@@ -94,7 +100,7 @@ public class PlatformTests : TestBase
             Assert.StartsWith("personnel/photo/", photo);
             Assert.Equal(File.ReadAllBytes(Dir + "seed.jpg"), File.ReadAllBytes(Dir + "Photo/" + photo));
             Assert.Equal(new[] { 3, 4 }, new[] { (int)wang["department"], (int)wang["position"] });
-            Assert.Equal(new[] { "3 木工班 0", "4 班长 1" }, Rows("department").Select(d => d["id"] + " " + d["name"] + " " + d["is_position"]));
+            Assert.Equal(new[] { "3 木工班 0 赵六", "4 班长 1 " }, Rows("department").Select(d => d["id"] + " " + d["name"] + " " + d["is_position"] + " " + d["principal_name"]));
         }
     }
 

@@ -274,7 +274,10 @@ namespace cysarex.Service
                         Thread Thread_SendContent = new Thread(o => Led.SendContent(o.ToString()));
                         Thread_SendContent.Start(contentstr);
                         // This one-shot timer switches the board back to the head-count display
-                        // after ContentSwitchTime seconds.
+                        // after ContentSwitchTime seconds. It replaces the timer of the last entry,
+                        // so only this entry's handler runs.
+                        Program.DisposableTimer.Dispose();
+                        Program.DisposableTimer = new System.Timers.Timer();
                         Program.DisposableTimer.Interval = Convert.ToInt32(Led.config["ContentSwitchTime"]) * 1000;
                         Program.DisposableTimer.Elapsed += new System.Timers.ElapsedEventHandler(Led.CensusDate);
                         Program.DisposableTimer.AutoReset = false;//执行一次
@@ -388,7 +391,7 @@ namespace cysarex.Service
                        + "	a.sign_type != 0 AND "
                        + "	a.create_at BETWEEN '" + time + " 00:00:00' AND '" + time + " 23:59:59'"
                        + "GROUP BY a.personnel_id,a.sign_type,p.position";
-            SQLiteDataReader data = DB.ExecuteQuery(sql);
+            using SQLiteDataReader data = DB.ExecuteQuery(sql);
             Hashtable table = new Hashtable();
             JArray a = new JArray();
             JArray b = new JArray();
@@ -584,11 +587,11 @@ namespace cysarex.Service
             // would skip the rows the update below takes out of its WHERE.
             System.Data.DataTable rows = new System.Data.DataTable();
             rows.Load(DB.ExecuteQuery(sql));
-            // Every pending row is marked 2 before the rows already read are sent, so a second run
-            // that starts during this one cannot pick them up again. Each batch later sets its own
-            // ids to 1 on success or back to 0 on failure, which makes them eligible on the next
-            // run.
-            DB.ExecuteNonQuery("UPDATE attendance_record SET is_upload = 2 WHERE is_upload = 0");//将所有未上传的暂时打上 2，避免重复上传
+            // The rows read are marked 2 before they are sent, so a second run that starts during
+            // this one cannot pick them up again; rows the select skipped stay 0 for a later run.
+            // Each batch later sets its own ids to 1 on success or back to 0 on failure, which
+            // makes them eligible on the next run.
+            DB.Edit("attendance_record", "id", new Hashtable { { "is_upload", 2 } }, String.Join(",", rows.Rows.Cast<System.Data.DataRow>().Select(r => r["id"])));//将读取的未上传记录暂时打上 2，避免重复上传
             JArray list = new JArray();
             string upload_success_id = "";
             foreach (System.Data.DataRow data in rows.Rows)
@@ -735,7 +738,7 @@ namespace cysarex.Service
                     // person refers to the id.
                     string[] department = Regex.Split(_personnel["department"].ToString(), "#", RegexOptions.IgnoreCase);
                     Console.WriteLine("----department---" + department);
-                    if (department[0] != "" && department[1] != null)
+                    if (department.Length > 1 && department[0] != "" && department[1] != "")
                     {
                         DepartmentModel.Save(new JObject {
                             { "is_position", 0 },
@@ -748,7 +751,7 @@ namespace cysarex.Service
                 if (_personnel["position"].ToString() != "")
                 {
                     string[] position = Regex.Split(_personnel["position"].ToString(), "#", RegexOptions.IgnoreCase);
-                    if (position[0] != "" && position[1] != "")
+                    if (position.Length > 1 && position[0] != "" && position[1] != "")
                     {
                         DepartmentModel.Save(new JObject {
                             { "is_position", 1 },
