@@ -30,7 +30,7 @@ namespace Equipment
         }
         public static string Ping(string ip)
         {
-            Ping pingSender = new Ping();
+            using Ping pingSender = new Ping();
             PingReply reply = pingSender.Send(ip, 120);
             if (reply.Status == IPStatus.Success)
             {
@@ -59,9 +59,10 @@ namespace Equipment
         {
             string url = "http://" + ip + ":8090/setConfig";
             string projectName = Fun.JsonO(DB.GetConfig("BasicSettings", false))["projectName"].ToString();
-            JObject info = Fun.Request("POST", url, "pass=12345678&config=" + "{\"companyName\":\"" + projectName + "\",\"recStrangerType\":2,\"ttsModStrangerType\":100,\"ttsModStrangerContent\":\"请登记\"}", "");
-            // Failures are only logged, so the remaining setup calls and discovery still go on.
-            if (info["success"].ToString() == "False")
+            JObject info = Fun.Request("POST", url, "pass=12345678&config=" + Fun.UrlEncode("{\"companyName\":" + JsonConvert.ToString(projectName) + ",\"recStrangerType\":2,\"ttsModStrangerType\":100,\"ttsModStrangerContent\":\"请登记\"}"), "");
+            // Failures, and terminals that do not answer, are only logged, so the remaining setup
+            // calls and discovery still go on.
+            if (info == null || info["success"].ToString() == "False")
             {
                 Fun.SystemLog("搜索人脸识别设备", "设置设备参数失败", "ip:" + ip + ",msg:" + info);
                 return;
@@ -71,7 +72,7 @@ namespace Equipment
         {
             string url = "http://" + ip + ":8090/setDeviceHeartBeat";
             JObject info = Fun.Request("POST", url, "pass=12345678&url=http://" + Fun.GetLocalIP() + ":3267/yf/heart_beat", "");
-            if (info["success"].ToString() == "False")
+            if (info == null || info["success"].ToString() == "False")
             {
                 Fun.SystemLog("搜索人脸识别设备", "设备心跳配置接口失败", "ip:" + ip + ",msg:" + info);
                 return;
@@ -81,7 +82,7 @@ namespace Equipment
         {
             string url = "http://" + ip + ":8090/setIdentifyCallBack";
             JObject info = Fun.Request("POST", url, "pass=12345678&callbackUrl=http://" + Fun.GetLocalIP() + ":3267/yf/push", "");
-            if (info["success"].ToString() == "False")
+            if (info == null || info["success"].ToString() == "False")
             {
                 Fun.SystemLog("搜索人脸识别设备", "设置人脸设备识别结果推送失败", "ip:" + ip + ",msg:" + info);
                 return;
@@ -113,6 +114,7 @@ namespace Equipment
                 if (result["msg"].ToString() != "人员ID已存在，请调用删除或者更新接口") return Fun.Return("录入人员失败:" + result["msg"],0);
                 url = "http://" + ip + ":8090/person/update";
                 result = Fun.Request("POST", url, post_data, "");
+                if (result == null) return Fun.Return("该设备异常，无法写入数据",0);
                 if (result["success"].ToString() == "False") return Fun.Return("录入人员失败:" + result["msg"],0);
             }
 
@@ -121,6 +123,7 @@ namespace Equipment
             // replaces it through the update fallback.
             string post_data2 = "pass=12345678&personId=" + info["id"] + "&faceId=" + info["id"] + "&imgBase64=" + info["photo"];
             JObject result2 = Fun.Request("POST", url, post_data2,"");
+            if (result2 == null) return Fun.Return("该设备异常，无法写入数据",0);
             // A failure here returns 0 even though the person record is already saved on the
             // device.
             if (result2["success"].ToString() == "False")
@@ -128,6 +131,7 @@ namespace Equipment
                 if (result2["msg"].ToString() != "照片ID已存在，请调用删除或者更新接口") return Fun.Return("录入人员照片失败:" + result2["msg"],0);
                 url = "http://" + ip + ":8090/face/update";
                 result2 = Fun.Request("POST", url, post_data2, "");
+                if (result2 == null) return Fun.Return("该设备异常，无法写入数据",0);
                 if (result2["success"].ToString() == "False") return Fun.Return("录入人员照片失败:" + result2["msg"],0);
             }
             // Code 1 is returned only when both the person and the photo were written.
