@@ -203,7 +203,7 @@ public class DB
 
         int count = DB.Count(tableName, Where, is_as);
 
-        int total = (int)Math.Ceiling((double) DB.Count(tableName, Where, is_as) / size);
+        int total = (int)Math.Ceiling((double)count / size);
 
         page = page >= total ? total : page;
 

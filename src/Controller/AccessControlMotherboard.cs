@@ -167,8 +167,7 @@ namespace Controller
                     {
                         if (cysarex.Program.MotherboardS.Exists(m => m.IP == i["ip"].ToString() && m.link)) continue;
                         cysarex.Program.MotherboardS.RemoveAll(m => m.IP == i["ip"].ToString());
-                        Equipment.AccessControlMotherboard udp = new Equipment.AccessControlMotherboard(i["ip"].ToString());
-                        cysarex.Program.MotherboardS.Add(udp);
+                        cysarex.Program.MotherboardS.Add(new Equipment.AccessControlMotherboard(i["ip"].ToString()));
                     }
                 }
             }));

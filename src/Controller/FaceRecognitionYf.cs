@@ -165,8 +165,7 @@ namespace Controller
                 where += " AND id IN(" + (pids ?? "").TrimEnd(',') + ") ";
             }
             // 获取名单
-            string ress = DB.Select("personnel_details", "id,name,photo,status,is_deleted", where);
-            JArray res = Fun.JsonA(ress);
+            JArray res = Fun.JsonA(DB.Select("personnel_details", "id,name,photo,status,is_deleted", where));
 
             JArray ips = Fun.JsonA(req["ip"].ToString());
             // 保存插入操作失败的编号集合

@@ -72,7 +72,7 @@ namespace Equipment
             str = Event.Datetime.ToString();
             switch (Event.EType)
             {
-                case (byte)1: // Record
+                case 1: // Record
                     Int32 TimeType = 0;
                     Int32 EventType = Convert.ToInt32(Event.EventType);
                     // Event types other than 10 and 11 still clock in, with type 0.
@@ -83,7 +83,7 @@ namespace Equipment
                     Int32 NewTime = Convert.ToInt32(Fun.GetTimeStampTen());//上一次推送时间
                     // The interval is read from the database on every record event, so a changed
                     // setting takes effect on the next swipe.
-                    Int32 ConfigTime = Convert.ToInt32((object)Fun.JsonO(DB.GetConfig("BasicSettings"))["FaceRecognitionIntervalTime"]);//间隔时间
+                    Int32 ConfigTime = Convert.ToInt32(Fun.JsonO(DB.GetConfig("BasicSettings"))["FaceRecognitionIntervalTime"]);//间隔时间
                     // Swipes are throttled across every board, because the last accepted time is
                     // one shared field. It moves only when a swipe passes, so with an interval of
                     // 5, a last push at 100, a swipe at 103 is dropped and one at 105 goes
@@ -108,9 +108,9 @@ namespace Equipment
                     });
                     
                     break;
-                case (byte)2: // Alm
+                case 2: // Alm
                     break;
-                case (byte)3: // CardAPB
+                case 3: // CardAPB
                     // The card's anti-passback value from the event is sent back to the board.
                     PullTCPCmd.SetCardAPB(Event.CardIndex, Event.AntiPassBackValue);
                     break;

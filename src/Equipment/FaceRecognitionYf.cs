@@ -40,7 +40,7 @@ namespace Equipment
                 // The device flag becomes the text "False" when serialized, so it is compared as a
                 // string.
                 if (info["success"].ToString() == "False") return null;
-                string device_key = ((JObject)info)["data"].ToString();
+                string device_key = info["data"].ToString();
                 // Discovery also reconfigures each answering terminal and points its callbacks at
                 // this computer's current address.
                 FaceRecognitionYf.SetConfig(ip);//设置配置接口

@@ -44,9 +44,7 @@ namespace cysarex.Service
             //执行类中的方法
             var Params = new object[] { pstr };
 
-            var aa = (string)method.Invoke(act, Params);
-
-            return aa;
+            return (string)method.Invoke(act, Params);
         }
         /// <summary> 
         /// 验证
@@ -291,7 +289,7 @@ namespace cysarex.Service
             }
             info.Add("census", CensusDate());
             info.Add("time", DateTime.Now.ToString("HH:mm:ss"));
-            Console.WriteLine($"----------------info-----------:" + info);
+            Console.WriteLine("----------------info-----------:" + info);
             Program.ExecuteJavascript("fnNewPeopleEntry", JsonConvert.SerializeObject(info));
         }
         /// <summary>
@@ -482,9 +480,8 @@ namespace cysarex.Service
                 Fun.SystemLog("上传人员信息", "上传失败，机器码为空");
                 return;
             }
-            foreach (JToken _item in personnel)
+            foreach (JObject item in personnel)
             {
-                JObject item = (JObject)_item;
                 string now_date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 string department_id = item["department"].ToString();
                 string position_id = item["position"].ToString();
@@ -769,7 +766,6 @@ namespace cysarex.Service
                 // thread gets its own string.
                 Thread Thread_Save = new Thread(o => PersonnelModel.Save(o.ToString()));
                 Thread_Save.Start(JsonConvert.SerializeObject(datalist));
-                datalist = null;
             }
         }
 
