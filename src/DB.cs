@@ -247,14 +247,14 @@ public class DB
 
         using SQLiteDataReader sqliteDataReader = DB.ExecuteQuery(sql);
 
-        string fileds = "";
+        string fields = "";
 
         while (sqliteDataReader.Read())
         {
-            fileds = fileds + sqliteDataReader["name"] + ",";
+            fields = fields + sqliteDataReader["name"] + ",";
         }
 
-        return fileds.TrimEnd(',');
+        return fields.TrimEnd(',');
     }
 
     /// <summary>

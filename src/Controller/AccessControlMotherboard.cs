@@ -125,15 +125,15 @@ namespace Controller
             if (arr["personnel_id"].ToString() != "all")
             {
                 ArrayList personnel_id = Fun.Json(arr["personnel_id"].ToString(), true);
-                string wearr = null;
+                string ids = null;
                 foreach (object i in personnel_id)
                 {
                     // Each id goes through Convert.ToInt64, so a non-numeric id throws instead of
                     // being built into the SQL text.
-                    wearr += Convert.ToInt64(i) + ",";
+                    ids += Convert.ToInt64(i) + ",";
                 }
 
-                where += " AND id IN(" + (wearr ?? "").TrimEnd(',') + ") ";
+                where += " AND id IN(" + (ids ?? "").TrimEnd(',') + ") ";
             }
 
             string personnel = DB.Select("personnel_details", "id,name,card_no,status,is_deleted", where);
@@ -179,7 +179,7 @@ namespace Controller
         /// execute
         /// </summary>
         /// <param name="MethodName">方法名</param>
-        public void Execute(string MethodName, JObject pstr = null)
+        public void Execute(string MethodName, JObject person = null)
         {
             // The method does nothing when no boards are loaded.
             if (cysarex.Program.MotherboardS != null && cysarex.Program.MotherboardS.Count > 0)
@@ -194,13 +194,13 @@ namespace Controller
                                 cysarex.Program.MotherboardS[i].Initialization();
                                 break;
                             case "AddCard":
-                                string cardNo = pstr["card_no"].ToString();
+                                string cardNo = person["card_no"].ToString();
                                 //如果删除或禁用，先清空该卡权限
-                                if (Convert.ToInt32(pstr["status"]) != 1 || Convert.ToInt32(pstr["is_deleted"])!=0)
+                                if (Convert.ToInt32(person["status"]) != 1 || Convert.ToInt32(person["is_deleted"])!=0)
                                     cardNo = "0";
                                 // id and card number must parse as uint; negative or non-numeric
                                 // values throw and stop the rest of the loop.
-                                cysarex.Program.MotherboardS[i].AddCard(uint.Parse(pstr["id"].ToString()), pstr["name"].ToString(), uint.Parse(cardNo));
+                                cysarex.Program.MotherboardS[i].AddCard(uint.Parse(person["id"].ToString()), person["name"].ToString(), uint.Parse(cardNo));
                                 break;
                         }
                     }

@@ -127,27 +127,27 @@ namespace Controller
             if (jsonObj["personnel_id"].ToString() != "all")
             {
                 JArray personnel_id = JArray.Parse(jsonObj["personnel_id"].ToString());
-                string wearr = null;
+                string ids = null;
                 foreach (object i in personnel_id)
                 {
-                    wearr += Convert.ToInt64(i) + ",";
+                    ids += Convert.ToInt64(i) + ",";
                 }
 
-                where += " AND id IN(" + (wearr ?? "").TrimEnd(',') + ") ";
+                where += " AND id IN(" + (ids ?? "").TrimEnd(',') + ") ";
             }
 
             string personnel = DB.Select("personnel_details", "id,card_no,name,photo,status,is_deleted", where);
             JArray personnelArr = JArray.Parse(personnel);
             // The target terminals come from the "ip" field as a JSON array of address strings.
-            JArray webSocketIpArr = JArray.Parse(jsonObj["ip"].ToString());
+            JArray ips = JArray.Parse(jsonObj["ip"].ToString());
             JObject errArr = new JObject();
             // 创建一个task数组
-            Task[] tasks = new Task[webSocketIpArr.Count];
+            Task[] tasks = new Task[ips.Count];
             // 初始化task
             int index = 0;
             // Terminals that are offline or unknown are skipped with an error entry, and their
             // slot in tasks stays null.
-            foreach (string ip in webSocketIpArr)
+            foreach (string ip in ips)
             {
                 Equipment.FaceRecognitionHs equipment = GetEquipment(ip);
                 if (equipment == null)
@@ -172,18 +172,18 @@ namespace Controller
                             continue;
                         }
                         //保存&修改
-                        JObject json_Array = equipment.PersonSave(new JObject()
+                        JObject result = equipment.PersonSave(new JObject()
                         {
                             {"id", id},
                             {"name", value["name"]},
                             {"card_no", value["card_no"]},
                             {"photo", photo_url}
                         });
-                        if (json_Array["code"].ToString() != "1")
+                        if (result["code"].ToString() != "1")
                         {
                             // Tasks run at once and all write to errArr, which is keyed by
                             // terminal IP.
-                            Fun.AddArrayToObject(ref errArr, ip, "id:" + value["id"] + "，姓名:" + value["name"] + "，失败原因:" + json_Array["msg"]);
+                            Fun.AddArrayToObject(ref errArr, ip, "id:" + value["id"] + "，姓名:" + value["name"] + "，失败原因:" + result["msg"]);
                         }
                     }
                 });
@@ -310,7 +310,7 @@ namespace Controller
             Equipment.FaceRecognitionHs equipment = new Equipment.FaceRecognitionHs();
             // The address is set by MAC, so the terminal does not need to be reachable at its old
             // IP.
-            equipment.SetIpBymac(jsonData["mac"].ToString(), jsonData["ip"].ToString(), jsonData["netmask"].ToString(), jsonData["gateway"].ToString());
+            equipment.SetIpByMac(jsonData["mac"].ToString(), jsonData["ip"].ToString(), jsonData["netmask"].ToString(), jsonData["gateway"].ToString());
             new Thread(new ThreadStart(() =>
             {
                 // This waits one second before reconnecting so the terminal can apply its new

@@ -100,8 +100,8 @@ namespace Controller
         {
             if (data == "") return Fun.re_str("参数缺失", 1);
             // 删除该设备
-            bool t = DB.Delete(tableName, Fun.Json(data)["id"].ToString());
-            return Fun.re_str(t ? "删除成功" : "删除失败", t ? 1 : 0);
+            bool b = DB.Delete(tableName, Fun.Json(data)["id"].ToString());
+            return Fun.re_str(b ? "删除成功" : "删除失败", b ? 1 : 0);
         }
 
         /// Post请求
@@ -110,12 +110,12 @@ namespace Controller
         public string PersonCleanAll(string data)
         {
             if (data == "") return Fun.re_str("参数缺失", 1);
-            JObject t = Equipment.FaceRecognitionYf.Reset(Fun.Json(data)["ip"].ToString());
+            JObject result = Equipment.FaceRecognitionYf.Reset(Fun.Json(data)["ip"].ToString());
             // A null reply means the device could not be reached.
-            if (t == null) return Fun.re_str("该设备异常，请检查是否在线", 0);
+            if (result == null) return Fun.re_str("该设备异常，请检查是否在线", 0);
             // When the device replies, its "success" field decides the outcome, and the full reply
             // is shown to the user when it failed.
-            if (t["success"].ToString() == "False") return Fun.re_str(" 清空设备数据失败:" + t, 0);
+            if (result["success"].ToString() == "False") return Fun.re_str(" 清空设备数据失败:" + result, 0);
             return Fun.re_str("清空设备数据成功", 1);
         }
 
@@ -165,15 +165,15 @@ namespace Controller
                 where += " AND id IN(" + (pids ?? "").TrimEnd(',') + ") ";
             }
             // 获取名单
-            JArray res = Fun.JsonA(DB.Select("personnel_details", "id,name,photo,status,is_deleted", where));
+            JArray personnelArr = Fun.JsonA(DB.Select("personnel_details", "id,name,photo,status,is_deleted", where));
 
             JArray ips = Fun.JsonA(req["ip"].ToString());
             // 保存插入操作失败的编号集合
-            JObject faileds = new JObject();
+            JObject failed = new JObject();
 
-            // Every failure is collected into faileds instead of stopping the loop, so one bad
+            // Every failure is collected into failed instead of stopping the loop, so one bad
             // photo or device never blocks the remaining staff or devices.
-            foreach (JObject personnel in res)
+            foreach (JObject personnel in personnelArr)
             {
                 string imgFile = Program.PATH + "Photo\\" + personnel["photo"];
                 // 人脸截取图存储目录
@@ -187,7 +187,7 @@ namespace Controller
                 // person is skipped for every device, not for one ip.
                 if (faceFile == null)
                 {
-                    Fun.AddArrayToObject(ref faileds, "all", "id:" + personnel["id"] + "，姓名:" + personnel["name"] + "，失败原因：可见光照片未识别出人脸信息");
+                    Fun.AddArrayToObject(ref failed, "all", "id:" + personnel["id"] + "，姓名:" + personnel["name"] + "，失败原因：可见光照片未识别出人脸信息");
                     continue;
                 }
                 // The image is Base64-encoded and then URL-encoded once per person, outside the
@@ -216,17 +216,17 @@ namespace Controller
                         continue;
                     }
                     // 人员添加到设备中
-                    JObject res1 = Equipment.FaceRecognitionYf.PersonSave(_ip,
+                    JObject result = Equipment.FaceRecognitionYf.PersonSave(_ip,
                         new JObject {
                             {"id",id},
                             {"name",personnel["name"]},
                             {"photo",baseImg}
                         }
                     );
-                    if (res1["code"].ToString() != "1")
+                    if (result["code"].ToString() != "1")
                     {
                         // 添加失败
-                        Fun.AddArrayToObject(ref faileds, _ip, "id:" + personnel["id"] + "，姓名:" + personnel["name"] + "，失败原因:" + res1["msg"]);
+                        Fun.AddArrayToObject(ref failed, _ip, "id:" + personnel["id"] + "，姓名:" + personnel["name"] + "，失败原因:" + result["msg"]);
                         continue;
                     }
 
@@ -236,8 +236,8 @@ namespace Controller
 
             // An empty object serializes as "{}", which means no failure was recorded, so every
             // person reached every device.
-            string faileds_str = JsonConvert.SerializeObject(faileds);
-            if (faileds_str == "{}")
+            string failed_str = JsonConvert.SerializeObject(failed);
+            if (failed_str == "{}")
             {
                 // 添加成功(系统日志)
                 Fun.SystemLog("设备管理-人脸识别", "人员全部添加成功", null);
@@ -245,8 +245,8 @@ namespace Controller
             } else
             {
                 // 添加失败(系统日志)
-                Fun.SystemLog("设备管理-人脸识别", "添加至设备失败人员", faileds_str);
-                Program.ExecuteJavascript("PersonnelAddedToEquipment", Fun.re_json(faileds_str, 1));
+                Fun.SystemLog("设备管理-人脸识别", "添加至设备失败人员", failed_str);
+                Program.ExecuteJavascript("PersonnelAddedToEquipment", Fun.re_json(failed_str, 1));
             }
         }
 

@@ -154,32 +154,32 @@ namespace Equipment
         {
             if (result == false)
             {
-                string errsult = "";
+                string error = "";
                 switch (lasterror)
                 {
                     case 1: // ENumError.NotExists
-                        errsult = "对象不存在 NotExists";
+                        error = "对象不存在 NotExists";
                         break;
                     case 2: // ENumError.DataErr
-                        errsult = "数据超出边界 DataErr";
+                        error = "数据超出边界 DataErr";
                         break;
                     case 3: // ENumError.Timeout
-                        errsult = "操作超时 OutTime";
+                        error = "操作超时 OutTime";
                         break;
                     case 4: // ENumError.UnConnect
-                        errsult = "断开 UnLink ";
+                        error = "断开 UnLink ";
                         break;
                     case 5: // ENumError.ReceiveError
-                        errsult = "返回数据错误 Receive data error";
+                        error = "返回数据错误 Receive data error";
                         break;
                     default: // 0
-                        errsult ="未知错误 Unknow error";
+                        error ="未知错误 Unknow error";
                         break;
 
                 }
 
                 // Only failures are logged, and successful commands leave no record.
-                Fun.SystemLog("门禁主板指令错误",errsult,type+":"+IP);
+                Fun.SystemLog("门禁主板指令错误",error,type+":"+IP);
             }
         }
 

@@ -100,7 +100,7 @@ namespace Equipment
         /// <summary>
         /// 按MAC设置设备网络
         /// </summary>
-        public bool SetIpBymac(string mac, string ip, string netmask, string gateway)
+        public bool SetIpByMac(string mac, string ip, string netmask, string gateway)
         {
             return HsSdk.SetIpByMac(mac, ip, netmask, gateway);
         }

@@ -416,18 +416,18 @@ namespace cysarex.Service
             // are never counted.
             foreach (JObject A in a)
             {
-                int is_new = 0;//是否是新打进来的
+                int has_left = 0;//是否已出门
                 DateTime A_time = Convert.ToDateTime(A["sign_date"]);
                 foreach (JObject B in b)
                 {
                     DateTime B_time = Convert.ToDateTime(B["sign_date"]);
                     if (A["personnel_id"].ToString() == B["personnel_id"].ToString() && DateTime.Compare(A_time, B_time) <= 0)
                     {
-                        is_new = 1;
+                        has_left = 1;
                         break;
                     }
                 }
-                if (is_new == 1) continue;
+                if (has_left == 1) continue;
                 string position = A["position"].ToString();
                 if (table.ContainsKey(position)) table[position] = (int)table[position] + 1;
                 else table.Add(position, 1);
